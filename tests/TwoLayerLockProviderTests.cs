@@ -1,0 +1,84 @@
+using System;
+using System.Threading;
+using Xunit;
+
+namespace Welronix.Runtime.Concurrency.Tests
+{
+    public class TwoLayerLockProviderTests
+    {
+        private static bool TryEnterOnOtherThread(ReaderWriterLockSlim mutex)
+        {
+            bool entered = false;
+            var thread = new Thread(() =>
+            {
+                entered = mutex.TryEnterWriteLock(0);
+                if (entered)
+                {
+                    mutex.ExitWriteLock();
+                }
+            });
+            thread.Start();
+            thread.Join();
+            return entered;
+        }
+
+        [Fact]
+        public void GivesOneLockPerPair()
+        {
+            var provider = new TwoLayerLockProvider<int, string>();
+            var mutex = provider.GetOrCreateRWLocker(1, "a");
+
+            Assert.Same(mutex, provider.GetOrCreateRWLocker(1, "a"));
+            Assert.NotSame(mutex, provider.GetOrCreateRWLocker(2, "a"));
+            Assert.NotSame(mutex, provider.GetOrCreateRWLocker(1, "b"));
+
+            mutex.EnterWriteLock();
+            try
+            {
+                Assert.False(TryEnterOnOtherThread(provider.GetOrCreateRWLocker(1, "a")));
+                Assert.True(TryEnterOnOtherThread(provider.GetOrCreateRWLocker(1, "b")));
+            }
+            finally
+            {
+                mutex.ExitWriteLock();
+            }
+        }
+
+        [Fact]
+        public void SweepsIdleLocksOnlyPastTheLimit()
+        {
+            var provider = new TwoLayerLockProvider<int, string>(3);
+            var idleAtLimit = provider.GetOrCreateRWLocker(1, "a");
+            var idle = provider.GetOrCreateRWLocker(1, "b");
+            var held = provider.GetOrCreateRWLocker(2, "c");
+            held.EnterWriteLock();
+            try
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(10.5));
+
+                // 3 entries: no sweep, so the idle lock is handed out again and refreshed.
+                Assert.Same(idleAtLimit, provider.GetOrCreateRWLocker(1, "a"));
+                var recent = provider.GetOrCreateRWLocker(3, "d");
+
+                // 4 entries: the idle lock is dropped, the held and the recent ones stay.
+                Assert.NotSame(idle, provider.GetOrCreateRWLocker(1, "b"));
+                Assert.Same(held, provider.GetOrCreateRWLocker(2, "c"));
+                Assert.Same(idleAtLimit, provider.GetOrCreateRWLocker(1, "a"));
+                Assert.Same(recent, provider.GetOrCreateRWLocker(3, "d"));
+            }
+            finally
+            {
+                held.ExitWriteLock();
+            }
+        }
+
+        [Fact]
+        public void DisposedEntityRefusesItsMutex()
+        {
+            var entity = new TwoLayerLockProvider<int, string>.Entity();
+            entity.Dispose();
+
+            Assert.Throws<ObjectDisposedException>(() => entity.EntityMutex.EnterReadLock());
+        }
+    }
+}
