@@ -72,14 +72,19 @@ namespace Welronix.Runtime.Concurrency
                 foreach (var kvp2 in kvp.Value)
                 {
                     var mutex = kvp2.Value.Item1.EntityMutex;
-                    // IsReadLockHeld and IsWriteLockHeld report only on the calling thread, so an
-                    // entry is dropped when this thread holds nothing on it and it was last handed
-                    // out more than ten seconds ago.
+                    // IsReadLockHeld, IsWriteLockHeld and IsUpgradeableReadLockHeld report only on
+                    // the calling thread, which could not take the write lock while holding the
+                    // first two and would take it by upgrading the third. An entry is dropped when
+                    // it was last handed out more than ten seconds ago and no thread holds it, that
+                    // is when its write lock can be taken at once.
                     if ( ! mutex.IsReadLockHeld 
                         && !mutex.IsWriteLockHeld
+                        && !mutex.IsUpgradeableReadLockHeld
                         && threshold - kvp2.Value.Item2 > offset
+                        && mutex.TryEnterWriteLock(0)
                         )
                     {
+                        mutex.ExitWriteLock();
                         toBeRemoved2.Add(kvp2.Key);
                     }
                 }

@@ -47,28 +47,48 @@ namespace Welronix.Runtime.Concurrency.Tests
         [Fact]
         public void SweepsIdleLocksOnlyPastTheLimit()
         {
-            var provider = new TwoLayerLockProvider<int, string>(3);
+            var provider = new TwoLayerLockProvider<int, string>(5);
             var idleAtLimit = provider.GetOrCreateRWLocker(1, "a");
             var idle = provider.GetOrCreateRWLocker(1, "b");
             var held = provider.GetOrCreateRWLocker(2, "c");
+            var upgradeable = provider.GetOrCreateRWLocker(2, "f");
+            var heldElsewhere = provider.GetOrCreateRWLocker(4, "e");
+            var entered = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var owner = new Thread(() =>
+            {
+                heldElsewhere.EnterWriteLock();
+                entered.Set();
+                release.Wait();
+                heldElsewhere.ExitWriteLock();
+            });
+            owner.Start();
+            entered.Wait();
             held.EnterWriteLock();
+            upgradeable.EnterUpgradeableReadLock();
             try
             {
                 Thread.Sleep(TimeSpan.FromSeconds(10.5));
 
-                // 3 entries: no sweep, so the idle lock is handed out again and refreshed.
+                // 5 entries: no sweep, so the idle lock is handed out again and refreshed.
                 Assert.Same(idleAtLimit, provider.GetOrCreateRWLocker(1, "a"));
                 var recent = provider.GetOrCreateRWLocker(3, "d");
 
-                // 4 entries: the idle lock is dropped, the held and the recent ones stay.
+                // 6 entries: the idle lock is dropped; those held by this or another thread and
+                // the recent ones stay.
                 Assert.NotSame(idle, provider.GetOrCreateRWLocker(1, "b"));
                 Assert.Same(held, provider.GetOrCreateRWLocker(2, "c"));
+                Assert.Same(upgradeable, provider.GetOrCreateRWLocker(2, "f"));
+                Assert.Same(heldElsewhere, provider.GetOrCreateRWLocker(4, "e"));
                 Assert.Same(idleAtLimit, provider.GetOrCreateRWLocker(1, "a"));
                 Assert.Same(recent, provider.GetOrCreateRWLocker(3, "d"));
             }
             finally
             {
+                upgradeable.ExitUpgradeableReadLock();
                 held.ExitWriteLock();
+                release.Set();
+                owner.Join();
             }
         }
 
