@@ -101,9 +101,9 @@ namespace Welronix.Runtime.Concurrency
                     toBeRemoved.Add(kvp.Key);
                 }
             }
-            foreach (var kvp in toBeRemoved)
+            foreach (var key in toBeRemoved)
             {
-                _repository.Remove(kvp);
+                _repository.Remove(key);
             }
         }
 
